@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text;
+using WpfApp.model;
+
+namespace WpfApp.utils
+{
+    /// <summary>
+    /// In-memory log also sent to Trace; the list grows until Clear is called.
+    /// </summary>
+    class LogUtil
+    {
+        private static List<string> logs=new List<string>();
+        /// <summary>
+        /// Synchronized locks on the type, so these methods run one at a time.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public static void Log(string log) {
+            logs.Add(log);
+            Trace.TraceInformation(log);
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public static String GetLogString()
+        {
+            StringBuilder strBuilder = new StringBuilder();
+            foreach(string s in logs)
+            {
+                strBuilder.Append(s).Append("\n");
+            }
+            return strBuilder.ToString();
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public static void Clear()
+        {
+            logs.Clear();
+        }
+
+        /// <summary>
+        /// This overload is not synchronized and writes to the list without that lock.
+        /// </summary>
+        internal static void Log(Exception e2)
+        {
+            if (e2 is SkyException)
+            {
+                // SkyException also records its Code before the message and stack trace.
+                logs.Add("捕获异常："+ (((SkyException)e2).Code));
+            }
+            logs.Add(e2.Message);
+            logs.Add(e2.StackTrace);
+        }
+    }
+}
