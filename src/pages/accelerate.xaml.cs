@@ -302,11 +302,11 @@ namespace WpfApp.pages
             LogUtil.Log("Connect_MouseDown, connState=" + connState.state.ToString());
             // A click is ignored while CONNECTING or DISCONNECTING; only IDLE, FAILED and
             // CONNECTED act.
-            if (connState.state == State.IDLE || connState.state == State.FAILED)
+            if (connState.state == ConnState.STATE_IDLE || connState.state == ConnState.STATE_ERROR)
             {
                 BeginConnect();
             }
-            else if (connState.state == State.CONNECTED)
+            else if (connState.state == ConnState.STATE_CONNECTED)
             {
                 BeginDisConnect();
             }
@@ -334,7 +334,7 @@ namespace WpfApp.pages
         /// </summary>
         private void ConnectWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            connState.state = State.CONNECTING;
+            connState.state = ConnState.STATE_CONNECTING;
             connState.errorShow = false;
             // ReportProgress raises ProgressChanged on the UI thread, which is how the CONNECTING
             // state reaches the screen.
@@ -426,7 +426,7 @@ namespace WpfApp.pages
         {
             // The error dialog appears only for a failed connect flagged for display and with a
             // non-blank message.
-            if (connState.state == State.FAILED && connState.errorShow)
+            if (connState.state == ConnState.STATE_ERROR && connState.errorShow)
             {
                 if (StringUtil.isNotBlank(connState.errorMessage))
                 {
@@ -480,7 +480,7 @@ namespace WpfApp.pages
         /// </summary>
         private void UpdateUiByState()
         {
-            if (connState.state == State.IDLE)
+            if (connState.state == ConnState.STATE_IDLE)
             {
                 Connect.IsEnabled = true;
                 connectLoadingView.Visibility = Visibility.Hidden;
@@ -489,7 +489,7 @@ namespace WpfApp.pages
                 StopLoading();
                 StopTicker();
             }
-            else if (connState.state == State.CONNECTING)
+            else if (connState.state == ConnState.STATE_CONNECTING)
             {
                 Connect.IsEnabled = false;
                 connectLoadingView.Visibility = Visibility.Visible;
@@ -498,7 +498,7 @@ namespace WpfApp.pages
                 StartLoading();
                 StopTicker();
             }
-            else if (connState.state == State.DISCONNECTING)
+            else if (connState.state == ConnState.STATE_DISCONNECTING)
             {
                 Connect.IsEnabled = false;
                 connectLoadingView.Visibility = Visibility.Visible;
@@ -507,7 +507,7 @@ namespace WpfApp.pages
                 StartLoading();
                 StopTicker();
             }
-            else if (connState.state == State.CONNECTED)
+            else if (connState.state == ConnState.STATE_CONNECTED)
             {
                 Connect.IsEnabled = true;
                 connectLoadingView.Visibility = Visibility.Collapsed;
@@ -521,7 +521,7 @@ namespace WpfApp.pages
                 StopLoading();
                 StartTicker();
             }
-            else if (connState.state == State.FAILED)
+            else if (connState.state == ConnState.STATE_ERROR)
             {
                 Connect.IsEnabled = true;
                 connectLoadingView.Visibility = Visibility.Collapsed;

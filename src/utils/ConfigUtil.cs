@@ -130,6 +130,16 @@ namespace WpfApp.utils
             return Convert.ToBoolean(smartRoute);
         }
 
+        public static void setSmartRouteOn(bool smartRouteOn)
+        {
+            Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            configuration.AppSettings.Settings.Remove("acceleration");
+            configuration.AppSettings.Settings.Add("acceleration", smartRouteOn ? "true" : "false");
+            configuration.Save(ConfigurationSaveMode.Modified);
+
+            ConfigurationManager.RefreshSection("appSettings");
+        }
+
         public static void setLoctionSelected(string loctionSelected)
         {
             Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);

@@ -22,6 +22,15 @@ namespace WpfApp.utils
             Trace.TraceInformation(log);
         }
 
+        /// <summary>
+        /// Console and Trace only; the line does not go into the list that tickets send.
+        /// </summary>
+        public static void LogConsole(string log)
+        {
+            Console.WriteLine(log);
+            Trace.WriteLine(log);
+        }
+
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static String GetLogString()
         {
