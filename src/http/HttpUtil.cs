@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -13,7 +14,8 @@ namespace WpfApp.http
     class HttpUtil
     {
         //在这添加新增的问题与反馈urlAdd the frequently asked questions and feedback url here
-        public static string[] apiRoot = new string[]
+        // The appSettings key "apiRoot", when present, replaces the list with its one root.
+        public static string[] apiRoot = ConfiguredApiRoot() ?? new string[]
         {
             "http://www.mirror-a.example",
             "http://www.mirror-b.example",
@@ -26,6 +28,12 @@ namespace WpfApp.http
         public static string Gonggao = apiRoot[0] + new FeedUrl("/api/notice.html").url();
 
         private static readonly HttpClient client = new HttpClient();
+
+        private static string[] ConfiguredApiRoot()
+        {
+            string root = ConfigurationManager.AppSettings["apiRoot"];
+            return StringUtil.isNotBlank(root) ? new string[] { root.Trim().TrimEnd('/') } : null;
+        }
 
         public static async Task<string> ApiPostAsync(FeedUrl feedUrl)
         {
