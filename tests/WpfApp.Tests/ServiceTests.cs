@@ -30,7 +30,6 @@ namespace WpfApp.Tests
             App.StartAsync().GetAwaiter().GetResult();
             Root = App.Urls.First();
             Store = App.Services.GetRequiredService<Store>();
-            HttpUtil.apiRoot = new[] { Root };
         }
 
         public void Dispose()
