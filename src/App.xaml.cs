@@ -31,6 +31,8 @@ namespace WpfApp
         private static extern bool SetForegroundWindow(IntPtr hWnd);
         [DllImport("User32.dll")]
         private static extern bool ShowWindowAsync(IntPtr hWnd, int cmdShow);
+        [DllImport("user32.dll")]
+        private static extern bool ChangeWindowMessageFilter(int msg, uint flags);
         private void CheckAdministrator()
         {
             WindowsIdentity identity = WindowsIdentity.GetCurrent();
@@ -61,6 +63,8 @@ namespace WpfApp
             string mutexName = string.Format(CultureInfo.InvariantCulture, "Local\\{{{0}}}{{{1}}}", new object[] { binAssembly.GetType().GUID, binAssembly.GetName().Name });
             mutex = new Mutex(true, mutexName, out isOnlyInstance);
             m_Message = RegisterWindowMessage(mutexName);
+            // 1 = MSGFLT_ADD: the broadcast of a later, unelevated start may reach this elevated one.
+            ChangeWindowMessageFilter(m_Message, 1);
             if (!isOnlyInstance)
             {
                 Process instance = GetExistProcess();
@@ -127,11 +131,15 @@ namespace WpfApp
         {
             GC.SuppressFinalize(this);
         }
-        private IntPtr HandleMessages(IntPtr handle, int message, IntPtr wParameter, IntPtr lParameter, ref bool handled)
+        /// <summary>
+        /// Hooked on the main window by MainWindow; a later start's broadcast shows it again, even
+        /// when it is hidden to the tray.
+        /// </summary>
+        internal IntPtr HandleMessages(IntPtr handle, int message, IntPtr wParameter, IntPtr lParameter, ref bool handled)
         {
-            MessageBox.Show("通信：" + message.ToString() + ":" + m_Message);
             if (message == m_Message)
             {
+                this.MainWindow.Show();
                 if (this.MainWindow.WindowState == WindowState.Minimized)
                 {
                     this.MainWindow.WindowState = WindowState.Normal;

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using WpfApp.http;
@@ -44,6 +45,7 @@ namespace WpfApp
           
             InitializeComponent();
             Closing += Window_Closing;
+            SourceInitialized += (s, e) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook(((App)Application.Current).HandleMessages);
             BuildNotifyIcon();
             allMenus.Add("accelerate", new Menu("pages/Accelerate.xaml", AccelerateImg, Accelerate, "img/accelerateOn.png", "img/accelerateOff.png"));
             allMenus.Add("recharge", new Menu("pages/Recharge.xaml", RechargeImg, Recharge, "img/rechargeOn.png", "img/rechargeOff.png"));

@@ -76,7 +76,7 @@ namespace WpfApp.http
                     httpWebRequest.ContentType = "application/json";
                     httpWebRequest.Timeout = 5000;
 
-                    HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
+                    using HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
                     Stream responseStream = response.GetResponseStream();//get返回数据流 get returns data flow
                     StreamReader sr = new StreamReader(responseStream, Encoding.UTF8);
                     rst = sr.ReadToEnd(); //读取数据并赋值
@@ -87,6 +87,8 @@ namespace WpfApp.http
                 }
                 catch (Exception ex)
                 {
+                    // An error status comes as a WebException that holds the response open.
+                    (ex as WebException)?.Response?.Close();
                     LogUtil.Log("Get错误:" + ex.Message);
                     continue;
                 }

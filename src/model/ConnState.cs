@@ -136,6 +136,7 @@ namespace WpfApp.model
             RasConnectionWatcher watcher = new RasConnectionWatcher();
             watcher.Connected += (sender, e) =>
             {
+                if (e.Connection.EntryName == null || !e.Connection.EntryName.StartsWith(VPNName)) return;
                 Trace.WriteLine("VPN " + e.Connection.EntryName + " connected");
                 this.state = ConnState.STATE_CONNECTED;
                 onVpnConnected?.Invoke();
@@ -144,6 +145,7 @@ namespace WpfApp.model
             // Monitor when this application's VPN connection is disconnected.
             watcher.Disconnected += (sender, e) =>
             {
+                if (e.Connection.EntryName == null || !e.Connection.EntryName.StartsWith(VPNName)) return;
                 Trace.WriteLine("VPN " + e.Connection.EntryName + " disconnected");
                 onIdle();
                 onVpnDisconnected?.Invoke();
@@ -287,7 +289,7 @@ namespace WpfApp.model
 
                 RasEntry entry = null;
 
-                RasPhoneBook pbk = ConnState.OpenPbk();
+                using RasPhoneBook pbk = ConnState.OpenPbk();
                 if (System.Environment.OSVersion.Version.Major == 6)
                 {
                     if (System.Environment.OSVersion.Version.Build.ToString()[0] == '7')
@@ -361,7 +363,7 @@ namespace WpfApp.model
 
             try
             {
-                RasDialer dialer = new RasDialer();
+                using RasDialer dialer = new RasDialer();
                 dialer.EntryName = VPNName;
                 dialer.AllowUseStoredCredentials = false;
                 dialer.PhoneBookPath = ConnState.GetPbkPath();
@@ -403,7 +405,7 @@ namespace WpfApp.model
 
         public static void DeleteVPN()
         {
-            RasPhoneBook pbk = OpenPbk();
+            using RasPhoneBook pbk = OpenPbk();
             if (pbk.Entries.Contains(VPNName))
             {
                 try
@@ -508,14 +510,24 @@ namespace WpfApp.model
         {
             Gateway gw = (Gateway)obj;
 
-            Ping ping = new Ping();
+            using Ping ping = new Ping();
 
             PingOptions Options = new PingOptions();
             Options.DontFragment = true;
             string data = "Test";
             byte[] DataAsBytes = Encoding.ASCII.GetBytes(data);
             int Timeout = 5000;
-            PingReply Reply = ping.Send(gw.ip, Timeout, DataAsBytes, Options);
+            PingReply Reply;
+            try
+            {
+                Reply = ping.Send(gw.ip, Timeout, DataAsBytes, Options);
+            }
+            catch (Exception e)
+            {
+                // An unresolvable gateway or a network that is down keeps the default ping time.
+                LogUtil.Log(e);
+                return;
+            }
             if (Reply.Status == IPStatus.Success)
             {
                 gw.pingTime = Reply.RoundtripTime;

@@ -446,8 +446,8 @@ namespace WpfApp.pages
             }
         }
         /// <summary>
-        /// Any exception here is only traced, so the state can stay DISCONNECTING without reaching
-        /// onIdle.
+        /// A failure to hang up or delete the entry ends in the error state, so the connect
+        /// control is enabled again.
         /// </summary>
         private void DisconnectWorker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -462,6 +462,7 @@ namespace WpfApp.pages
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.Message);
+                connState.onError(ex, true);
             }
         }
         private void DisconnectWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)

@@ -52,30 +52,37 @@ namespace WpfApp.singbox
             string failReason = null;
             bool resolved = false;
 
-            // Connected and Stopped arrive on native threads and share these locals; resolved
-            // makes only the first of them decide the outcome and wake the waiter.
+            // Connected and Stopped arrive on native threads and share these locals; under the
+            // lock on gate, resolved makes only the first of them decide the outcome and wake the
+            // waiter.
             _connectedDelegate = () =>
             {
-                if (resolved) return;
-                connected = true;
-                resolved = true;
-                gate.Set();
+                lock (gate)
+                {
+                    if (resolved) return;
+                    connected = true;
+                    resolved = true;
+                    gate.Set();
+                }
             };
             _stoppedDelegate = (IntPtr reasonPtr) =>
             {
                 var reason = LibBoxNative.PtrToStringUtf8(reasonPtr) ?? "stopped";
                 // A Stopped before the first resolution is a start failure; after it, the same
                 // callback reports a drop to onDropped.
-                if (!resolved)
+                lock (gate)
                 {
-                    failReason = reason;
-                    resolved = true;
-                    gate.Set();
-                }
-                else
-                {
-                    // 成功连上之后被动掉线（比如远端断开）
-                    onDropped?.Invoke(reason);
+                    if (!resolved)
+                    {
+                        failReason = reason;
+                        resolved = true;
+                        gate.Set();
+                    }
+                    else
+                    {
+                        // 成功连上之后被动掉线（比如远端断开）
+                        onDropped?.Invoke(reason);
+                    }
                 }
             };
             _logDelegate = (IntPtr msgPtr) =>

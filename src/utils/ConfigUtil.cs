@@ -405,18 +405,25 @@ namespace WpfApp.utils
         /// <param name="userImsi"></param>
         private static void SaveUserImsiToFile(string userImsi)
         {
-            // Unlike SaveUserInfoToFile there is no try here, so a write failure reaches the
-            // static constructor.
-            string dir = Environment.GetFolderPath(Environment.SpecialFolder.System) ?? "";
-            if (!Directory.Exists(dir))
+            // As in SaveUserInfoToFile a write failure is only traced, so it cannot reach the
+            // static constructor; the imsi is then generated again on the next start.
+            try
             {
-                Directory.CreateDirectory(dir);
-            }
+                string dir = Environment.GetFolderPath(Environment.SpecialFolder.System) ?? "";
+                if (!Directory.Exists(dir))
+                {
+                    Directory.CreateDirectory(dir);
+                }
 
-            StreamWriter sw = new StreamWriter(dir + UserImsiFileName, false);
-            sw.Write(userImsi);
-            sw.Close();
-            sw.Dispose();
+                StreamWriter sw = new StreamWriter(dir + UserImsiFileName, false);
+                sw.Write(userImsi);
+                sw.Close();
+                sw.Dispose();
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Trace.WriteLine(e.StackTrace);
+            }
         }
 
 

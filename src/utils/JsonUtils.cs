@@ -39,14 +39,14 @@ namespace WpfApp.utils
                 jsonData[key] = value;
                 string output = JsonConvert.SerializeObject(jsonData, Formatting.Indented);
                 File.WriteAllText(@"../../data/route.json", output);
-                // Returns "1" on success and on failure alike, so callers cannot tell them apart.
+                // "1" on success, "0" when the file could not be read, changed or written.
                 return "1";
             }
             catch(Exception ex)
             {
                 Console.WriteLine(ex);
             }
-            return "1";
+            return "0";
         }
 
         public static JObject read(string json)

@@ -48,9 +48,7 @@ namespace WpfApp.utils
             logs.Clear();
         }
 
-        /// <summary>
-        /// This overload is not synchronized and writes to the list without that lock.
-        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal static void Log(Exception e2)
         {
             if (e2 is SkyException)

@@ -20,7 +20,7 @@ namespace DotRas
         public bool IsInvalid { get; internal set; }
     }
 
-    public class RasDialer
+    public class RasDialer : IDisposable
     {
         public string EntryName { get; set; }
         public bool AllowUseStoredCredentials { get; set; }
@@ -37,6 +37,11 @@ namespace DotRas
             }
             RasConnection.Open(EntryName);
             return new RasHandle { IsInvalid = false };
+        }
+
+        /// <summary>Releases nothing here; disposing a dialer leaves its connection up.</summary>
+        public void Dispose()
+        {
         }
     }
 }

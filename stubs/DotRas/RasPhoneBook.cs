@@ -22,7 +22,7 @@ namespace DotRas
         IkeV2Only = 7
     }
 
-    public class RasPhoneBook
+    public class RasPhoneBook : IDisposable
     {
         private static readonly Dictionary<string, RasEntryCollection> books = new Dictionary<string, RasEntryCollection>();
 
@@ -47,6 +47,11 @@ namespace DotRas
                 }
                 Entries = entries;
             }
+        }
+
+        /// <summary>The library watches the phone book file; this in-memory book holds nothing to release.</summary>
+        public void Dispose()
+        {
         }
 
         internal static RasEntry Find(string phoneBookPath, string entryName)

@@ -49,6 +49,19 @@ namespace WpfApp.Tests
         }
 
         [Fact]
+        public void FirstStartThatCannotStoreTheImsiStillHasOne()
+        {
+            // TestSetup removed the stored imsi, and the empty system folder here cannot be created.
+            Assert.True(StringUtil.isNotBlank(ConfigUtil.Imsi));
+        }
+
+        [Fact]
+        public void RouteJsonWriteFailureIsNotReportedAsSaved()
+        {
+            Assert.Equal("0", JsonUtils.Writejson("country", "cn"));
+        }
+
+        [Fact]
         public void EmptyLocationListIsNotCached()
         {
             ConfigUtil.SaveLocationCache(new LocationWrapper(JsonUtils.read(@"{""locations"": []}")));

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using WpfApp.http;
 using WpfApp.model;
@@ -146,6 +147,10 @@ namespace WpfApp.Tests
             Assert.Equal("127.0.0.1", gateway.ip);
             Assert.StartsWith("-----BEGIN CERTIFICATE-----", gateway.cert);
             Assert.True(gateway.pingTime < 100000, "the gateway was pinged");
+            // A gateway that cannot be resolved keeps the default time instead of ending the program.
+            Gateway unresolved = new Gateway(JsonUtils.read(@"{""ip"": ""gateway.invalid""}"));
+            ConnState.IpPing(unresolved);
+            Assert.Equal(100000, unresolved.pingTime);
             Assert.False(wrapper.user.isVipExpired());
         }
 
@@ -191,6 +196,20 @@ namespace WpfApp.Tests
             Ticket ticket = Assert.Single(listed.data);
             Assert.Equal("无法连接 日本线路", ticket.content);
             Assert.Equal("我:", ticket.fromUserStr);
+        }
+
+        [Fact]
+        public void TicketLogKeepsWhatPingThreadsLog()
+        {
+            LogUtil.Clear();
+            Exception failed = new Exception("ping-failed");
+            Thread pinging = new Thread(() => { for (int i = 0; i < 20000; i++) LogUtil.Log(failed); });
+            pinging.Start();
+            for (int i = 0; i < 20000; i++) LogUtil.Log("line");
+            pinging.Join();
+            string[] lines = LogUtil.GetLogString().Split('\n');
+            Assert.Equal(20000, lines.Count(l => l == "ping-failed"));
+            Assert.Equal(20000, lines.Count(l => l == "line"));
         }
 
         [Fact]

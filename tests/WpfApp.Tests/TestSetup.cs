@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Xunit;
@@ -10,16 +9,13 @@ namespace WpfApp.Tests
     static class TestSetup
     {
         /// <summary>
-        /// On Linux the system folder is empty, so ConfigUtil keeps SkyUserImsi.txt in the working
-        /// directory, and its static constructor throws unless the file is already there.
+        /// Each run is a first start with no stored imsi. On Linux the system folder is empty, so
+        /// ConfigUtil looks for SkyUserImsi.txt in the working directory and cannot save it.
         /// </summary>
         [ModuleInitializer]
-        internal static void WriteImsiFile()
+        internal static void RemoveImsiFile()
         {
-            if (!File.Exists("SkyUserImsi.txt"))
-            {
-                File.WriteAllText("SkyUserImsi.txt", Guid.NewGuid().ToString("N"));
-            }
+            File.Delete("SkyUserImsi.txt");
         }
     }
 }
