@@ -83,8 +83,6 @@ namespace DotRas
     {
         public string Name { get; private set; }
         public string PhoneNumber { get; private set; }
-        public RasVpnStrategy VpnStrategy { get; private set; }
-        public RasDevice Device { get; private set; }
         public RasEntryOptions Options { get; } = new RasEntryOptions { RemoteDefaultGateway = true };
         public int IPv4InterfaceMetric { get; set; }
         public int IPv6InterfaceMetric { get; set; }
@@ -95,7 +93,7 @@ namespace DotRas
             {
                 throw new ArgumentException("name, serverAddress and device are required");
             }
-            return new RasEntry { Name = name, PhoneNumber = serverAddress, VpnStrategy = strategy, Device = device };
+            return new RasEntry { Name = name, PhoneNumber = serverAddress };
         }
     }
 }
