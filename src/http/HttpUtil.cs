@@ -54,7 +54,7 @@ namespace WpfApp.http
                     continue;
                 }
             }
-            throw new SkyException(-101, "网络异常,请稍后再试");
+            throw new SkyException(ConnState.ERROR_NETWORK, "网络异常,请稍后再试");
         }
         /// <summary>
         /// GET请求，依次尝试各个接口地址
@@ -93,7 +93,7 @@ namespace WpfApp.http
                     continue;
                 }
             }
-            throw new SkyException(-101, "网络异常,请稍后再试");
+            throw new SkyException(ConnState.ERROR_NETWORK, "网络异常,请稍后再试");
         }
         /// <summary>
         /// 异步Api
@@ -127,7 +127,7 @@ namespace WpfApp.http
             }
             catch (Newtonsoft.Json.JsonReaderException)
             {
-                throw new SkyException(-999, "Json数据不正确");
+                throw new SkyException(ConnState.ERROR_OTHER, "Json数据不正确");
             }
         }
     }

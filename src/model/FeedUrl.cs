@@ -81,7 +81,7 @@ namespace WpfApp.model
         {
             add("platform", "win");
             add("alias", "sky");
-            add("channel", "win1");
+            add("channel", ConfigUtil.Channel);
             add("version", ConfigUtil.VersionNum);
             return this;
         }

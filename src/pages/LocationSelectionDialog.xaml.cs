@@ -83,12 +83,12 @@ namespace WpfApp.pages
                 this.Close();
                 return;
             }
-            // State 1 blocks the change outright; state 2 asks first, and only a Yes goes on to
-            // save the route.
-            if (connState.state == 1) {
+            // Connecting blocks the change outright; connected asks first, and only a Yes goes on
+            // to save the route.
+            if (connState.state == ConnState.STATE_CONNECTING) {
                 MessageBox.Show("正在连接，请稍后再试！");
                 return;
-            } else if (connState.state == 2) {
+            } else if (connState.state == ConnState.STATE_CONNECTED) {
                 MessageBoxResult result = System.Windows.MessageBox.Show("是否断开连接，选择此路线？", "提示", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Yes)
                 {
@@ -98,8 +98,8 @@ namespace WpfApp.pages
                     return;
                 }
             }
-            // Reached for any other state, or after a Yes in state 2, so the new route is saved
-            // before the dialog closes.
+            // Reached for any other state, or after a Yes while connected, so the new route is
+            // saved before the dialog closes.
             ConfigUtil.setLoctionSelected(binding.location);
             this.Close();
         }

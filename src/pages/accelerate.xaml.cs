@@ -367,7 +367,7 @@ namespace WpfApp.pages
                 else
                 {
                     LogUtil.Log("错误，返回的服务器列表为空");
-                    throw new SkyException(-999, "连接错误,服务器列表为空");
+                    throw new SkyException(ConnState.ERROR_OTHER, "连接错误,服务器列表为空");
                 }
             }
             catch (Exception e1)
