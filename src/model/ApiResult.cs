@@ -28,36 +28,35 @@ namespace WpfApp.model
                 if (dataJo != null)
                 {
                     Type type = typeof(T);
-                    // Exact type match; a T not listed here leaves data default. ChangeType only
-                    // passes the value through object, since it already has type T.
+                    // Exact type match; a T not listed here leaves data default.
                     if (type == typeof(AcquireWrapper))
                     {
-                        data = (T)Convert.ChangeType(new AcquireWrapper(dataJo), typeof(T));
+                        data = (T)(object)new AcquireWrapper(dataJo);
                     }
                     else if (type == typeof(LocationWrapper))
                     {
-                        data = (T)Convert.ChangeType(new LocationWrapper(dataJo), typeof(T));
+                        data = (T)(object)new LocationWrapper(dataJo);
                     }
                     else if (type == typeof(User))
                     {
-                        data = (T)Convert.ChangeType(new User(dataJo), typeof(T));
+                        data = (T)(object)new User(dataJo);
                     }
                     else if (type == typeof(RouteTable))
                     {
-                        data = (T)Convert.ChangeType(new RouteTable(dataJo), typeof(T));
+                        data = (T)(object)new RouteTable(dataJo);
                     }
                     else if(type== typeof(List<Ticket>))
                 {
                         // Tickets are built from the data object, not from a bare array.
-                        data = (T)Convert.ChangeType(Ticket.BuildTickets(dataJo), typeof(T));
+                        data = (T)(object)Ticket.BuildTickets(dataJo);
                     }
                     else if (type == typeof(Charge))
                     {
-                        data = (T)Convert.ChangeType(new Charge(dataJo), typeof(T));
+                        data = (T)(object)new Charge(dataJo);
                     }
                     else if(type == typeof(RenewLogWrapper))
                     {
-                        data = (T)Convert.ChangeType(new RenewLogWrapper(dataJo), typeof(T));
+                        data = (T)(object)new RenewLogWrapper(dataJo);
                     }
                 }
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using WpfApp.http;
@@ -71,8 +72,7 @@ namespace WpfApp.model
             this.state = STATE_CONNECTED;
             this.errorType = ERROR_NOERROR;
             this.errorMessage = "";
-            var ts = (DateTime.UtcNow - new DateTime(1970, 1, 1));
-            createTime = (long)ts.TotalSeconds;
+            createTime = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
         }
 
         public void onError(int errorType, string msg)
@@ -87,10 +87,10 @@ namespace WpfApp.model
         {
             this.state = STATE_ERROR;
             errorShow = show;
-            if (e is SkyException)
+            if (e is SkyException skyException)
             {
-                errorType = (e as SkyException).Code;
-                errorMessage = (e as SkyException).Message;
+                errorType = skyException.Code;
+                errorMessage = skyException.Message;
             }
             else
             {
@@ -108,8 +108,7 @@ namespace WpfApp.model
             this.createTime = 0;
         }
 
-        public void
-            onConnecting()
+        public void onConnecting()
         {
             this.state = STATE_CONNECTING;
             this.errorType = ERROR_NOERROR;
@@ -230,9 +229,9 @@ namespace WpfApp.model
 
             try
             {
-                System.Security.Cryptography.X509Certificates.X509Certificate2 certification = new System.Security.Cryptography.X509Certificates.X509Certificate2(Encoding.Default.GetBytes(cert), "", System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.MachineKeySet);
-                var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.Root, System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
-                store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+                X509Certificate2 certification = new X509Certificate2(Encoding.Default.GetBytes(cert), "", X509KeyStorageFlags.MachineKeySet);
+                var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
                 store.Remove(certification);
                 store.Add(certification);
                 store.Close();
@@ -388,7 +387,6 @@ namespace WpfApp.model
         {
             try
             {
-                var path = ConnState.GetPbkPath();
                 var c = GetSkyWinConnection();
                 if (c != null)
                 {
@@ -468,7 +466,7 @@ namespace WpfApp.model
                             try
                             {
                                 string[] ss = l.Split(' ');
-                                RouteTableManager.CreateIpForwardEntry(RouteTableManager.UintToIp(RouteTableManager.IPToInt(ss[0])), System.Net.IPAddress.Parse(ss[1]), System.Net.IPAddress.Parse(selectRow.NextHop.ToString()), selectRow.IfIndex, selectRow.Metric);
+                                RouteTableManager.CreateIpForwardEntry(RouteTableManager.UintToIp(RouteTableManager.IPToInt(ss[0])), System.Net.IPAddress.Parse(ss[1]), selectRow.NextHop, selectRow.IfIndex, selectRow.Metric);
                                 count++;
                             }
                             catch (System.Exception)

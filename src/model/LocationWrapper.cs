@@ -63,7 +63,7 @@ namespace WpfApp.model
 
                 foreach (JToken item in paymentConfArray)
                 {
-                    PaymentConfig responseItem= new PaymentConfig(((JObject)item));
+                    PaymentConfig responseItem= new PaymentConfig((JObject)item);
                     paymentConfigs.Add(responseItem);
                     s.Add(responseItem.payMethod);
                 }

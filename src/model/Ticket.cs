@@ -18,7 +18,6 @@ namespace WpfApp.model
         {
             id = JsonUtils.getInt(jo, "id");
             content = JsonUtils.getString(jo, "content");
-            long timeMills = JsonUtils.getLong(jo, "createTimeMills");
             var stime = TimeZone.CurrentTimeZone.ToLocalTime(new
                 DateTime(1970, 1, 1));
             var toNow = new TimeSpan(long.Parse(jo.GetValue("createTimeMills").ToString() + "0000"));

@@ -138,8 +138,7 @@ namespace WpfApp.pages
         private void updateVipTimeLeft()
         {
             User user = ConfigUtil.locationWrapper.user;
-            TimeSpan ts2 = DateTime.UtcNow - new DateTime(1970, 1, 1);
-            long now = (long)ts2.TotalSeconds;
+            long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             long create = user.createTime;
             // For example pcVipTimeLeft 100000 with 3600 seconds elapsed leaves 96400, shown as 1
             // day 2 hours 46 minutes.

@@ -44,7 +44,7 @@ namespace WpfApp.pages
 
             // The clicked grid sits in the inner list of payment configs, so ContainerFromElement
             // climbs to the outer ListBoxItem, whose Content is the Product.
-            Product product = ((Product)((ListBoxItem)rechargeListBox.ContainerFromElement((Grid)sender)).Content);
+            Product product = (Product)((ListBoxItem)rechargeListBox.ContainerFromElement((Grid)sender)).Content;
 
             charge(product, payMethod);
         }
