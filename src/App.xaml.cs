@@ -77,7 +77,7 @@ namespace WpfApp
                         m_Message, IntPtr.Zero, IntPtr.Zero);
 
                     Application.Current.Shutdown();
-                    SetForegroud(instance);
+                    SetForeground(instance);
                     Environment.Exit(0);
                     return;
                 }
@@ -104,7 +104,7 @@ namespace WpfApp
             }
             return null;
         }
-        private static void SetForegroud(Process instance)
+        private static void SetForeground(Process instance)
         {
             IntPtr hWnd = instance.MainWindowHandle;
             if (hWnd != IntPtr.Zero)

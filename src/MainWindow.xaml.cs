@@ -129,16 +129,16 @@ namespace WpfApp
             {
                 return true;
             }
-            string imei = ConfigUtil.Imsi;
+            string imsi = ConfigUtil.Imsi;
             string deviceName = Environment.MachineName;
-            string password = User.hashSecret(username, imei);
+            string password = User.hashSecret(username, imsi);
             string data = await HttpUtil.ApiGetAsync(
                 new FeedUrl("/api/autoRegister.json")
                     .add("username", username)
                     .add("secret", password)
-                    .add("deviceId", imei)
+                    .add("deviceId", imsi)
                     .add("deviceName", deviceName)
-                    .add("imsi", imei)
+                    .add("imsi", imsi)
                     .url());
             ApiResult<User> respResult = new ApiResult<User>(data);
             if (!respResult.isSuccess())
@@ -276,7 +276,7 @@ namespace WpfApp
             notifyIcon.Text = "Brateto";
             notifyIcon.Icon = new System.Drawing.Icon(this.GetType(), "bitbug_favicon.ico");//根据图表路径导入图片，并设置托盘图标
             notifyIcon.Visible = true;
-            notifyIcon.MouseClick += OnNotifyIconDoubleClick;
+            notifyIcon.MouseClick += OnNotifyIconClick;
             notifyIcon.ContextMenuStrip = p_ContextMenuStrip;//将托盘右键菜单绑定到托盘图表
             #endregion
         }
@@ -303,7 +303,7 @@ namespace WpfApp
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnNotifyIconDoubleClick(object sender, EventArgs e)
+        private void OnNotifyIconClick(object sender, EventArgs e)
         {
             //还原
             WindowState = WindowState.Normal;
@@ -335,7 +335,7 @@ namespace WpfApp
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            notifyIcon.MouseClick -= OnNotifyIconDoubleClick;//解除绑定双击事件
+            notifyIcon.MouseClick -= OnNotifyIconClick;//解除绑定单击事件
             notifyIcon.Dispose();
             notifyIcon = null;
 

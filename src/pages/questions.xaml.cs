@@ -35,7 +35,7 @@ namespace WpfApp.pages
         {
             LoadingData.Visibility = Visibility.Visible;
 
-            String pre = await HttpUtil.ApiGetAsync(new FeedUrl("/api/ticket/listTicket.json")
+            String json = await HttpUtil.ApiGetAsync(new FeedUrl("/api/ticket/listTicket.json")
                 .add("username", ConfigUtil.Username)
                 .add("token", ConfigUtil.Token)
                 .url());
@@ -43,7 +43,7 @@ namespace WpfApp.pages
             // The overlay is hidden before parsing, so an error box never appears over it.
             LoadingData.Visibility = Visibility.Hidden;
 
-            ApiResult<List<Ticket>> apiResult = new ApiResult<List<Ticket>>(pre);
+            ApiResult<List<Ticket>> apiResult = new ApiResult<List<Ticket>>(json);
             if (!apiResult.isSuccess())
             {
                 MessageBox.Show(apiResult.msg);

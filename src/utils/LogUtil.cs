@@ -49,15 +49,15 @@ namespace WpfApp.utils
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        internal static void Log(Exception e2)
+        internal static void Log(Exception e)
         {
-            if (e2 is SkyException)
+            if (e is SkyException skyException)
             {
                 // SkyException also records its Code before the message and stack trace.
-                logs.Add("捕获异常："+ (((SkyException)e2).Code));
+                logs.Add("捕获异常：" + skyException.Code);
             }
-            logs.Add(e2.Message);
-            logs.Add(e2.StackTrace);
+            logs.Add(e.Message);
+            logs.Add(e.StackTrace);
         }
     }
 }
