@@ -13,7 +13,7 @@ namespace WpfApp.http
 {
     class HttpUtil
     {
-        //在这添加新增的问题与反馈urlAdd the frequently asked questions and feedback url here
+        //在这添加新增的问题与反馈url
         // The appSettings key "apiRoot", when present, replaces the list with its one root.
         public static string[] apiRoot = ConfiguredApiRoot() ?? new string[]
         {
@@ -24,7 +24,6 @@ namespace WpfApp.http
         };
         public static string FaqUrl = apiRoot[0]+new FeedUrl("/api/faq.html").url();
         //在这添加公告页面
-        //Add notice page here
         public static string Gonggao = apiRoot[0] + new FeedUrl("/api/notice.html").url();
 
         private static readonly HttpClient client = new HttpClient();
@@ -77,7 +76,7 @@ namespace WpfApp.http
                     httpWebRequest.Timeout = 5000;
 
                     using HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
-                    Stream responseStream = response.GetResponseStream();//get返回数据流 get returns data flow
+                    Stream responseStream = response.GetResponseStream();//get返回数据流
                     StreamReader sr = new StreamReader(responseStream, Encoding.UTF8);
                     rst = sr.ReadToEnd(); //读取数据并赋值
                     sr.Close();
@@ -115,7 +114,6 @@ namespace WpfApp.http
         public static bool TEST_MODE = false;
         /// <summary>
         /// 校验json数据
-        /// Check json data
         /// </summary>
         /// <param name="s"></param>
         public static void ValidateJSON(string s)
