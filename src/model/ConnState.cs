@@ -135,7 +135,7 @@ namespace WpfApp.model
             RasConnectionWatcher watcher = new RasConnectionWatcher();
             watcher.Connected += (sender, e) =>
             {
-                if (e.Connection.EntryName == null || !e.Connection.EntryName.StartsWith(VPNName)) return;
+                if (!IsSkyWinEntry(e.Connection.EntryName)) return;
                 Trace.WriteLine("VPN " + e.Connection.EntryName + " connected");
                 this.state = ConnState.STATE_CONNECTED;
                 onVpnConnected?.Invoke();
@@ -144,7 +144,7 @@ namespace WpfApp.model
             // Monitor when this application's VPN connection is disconnected.
             watcher.Disconnected += (sender, e) =>
             {
-                if (e.Connection.EntryName == null || !e.Connection.EntryName.StartsWith(VPNName)) return;
+                if (!IsSkyWinEntry(e.Connection.EntryName)) return;
                 Trace.WriteLine("VPN " + e.Connection.EntryName + " disconnected");
                 onIdle();
                 onVpnDisconnected?.Invoke();
@@ -172,12 +172,18 @@ namespace WpfApp.model
             var connections = RasConnection.GetActiveConnections();
             foreach (RasConnection c in connections)
             {
-                if ((c.EntryName != null) && (c.EntryName.StartsWith(VPNName)))
+                if (IsSkyWinEntry(c.EntryName))
                 {
                     return c;
                 }
             }
             return null;
+        }
+
+        /// <summary>This application's VPN entries are the ones whose name starts with VPNName.</summary>
+        private static bool IsSkyWinEntry(string entryName)
+        {
+            return entryName != null && entryName.StartsWith(VPNName);
         }
 
 
