@@ -119,11 +119,7 @@ namespace WpfApp.utils
             {
                 
                 smartRoute = "true";
-                Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                configuration.AppSettings.Settings.Remove("acceleration");
-                configuration.AppSettings.Settings.Add("acceleration", smartRoute);
-                configuration.Save(ConfigurationSaveMode.Modified);
-                ConfigurationManager.RefreshSection("appSettings");
+                setSmartRouteOn(true);
             }
             // Any stored text other than "true" or "false" (case-insensitive) makes
             // Convert.ToBoolean throw.
